@@ -1,0 +1,19 @@
+using UnityEngine;
+
+/// <summary>
+/// Because it runs in edit mode, tagged objects are tinted red in the editor too; every matching
+/// object needs a Renderer.
+/// </summary>
+[ExecuteInEditMode]
+public class Highlight_Objects_Tag : MonoBehaviour
+{
+    public GameObject[] object_TAG;
+    public string object_name;
+
+    void Start()
+    {
+        object_TAG = GameObject.FindGameObjectsWithTag(object_name);
+        for (var i = 0; i < object_TAG.Length; i++)
+            object_TAG[i].GetComponent<Renderer>().material.color = Color.red;
+    }
+}
