@@ -165,9 +165,8 @@ public class CrimeWorldSettings : MonoBehaviour
         foreach (var t in area.targets)
         {
 
-            // Zone A's x test reaches 51 while B starts at 50, so a target on the shared edge is
-            // taken by A because it is tested first. A target matching no zone gets no entry.
-            if (t.transform.position.x <= 51f && t.transform.position.x >= 0f && t.transform.position.z >= 50f && t.transform.position.z <= 100f)
+            // A target matching no zone gets no entry.
+            if (t.transform.position.x < 50f && t.transform.position.x >= 0f && t.transform.position.z >= 50f && t.transform.position.z <= 100f)
             {
                 target_reward_all_agents.Add(t, Random.Range(min_target_reward_zone_A, max_target_reward_zone_A));
             }
@@ -175,7 +174,7 @@ public class CrimeWorldSettings : MonoBehaviour
             {
                 target_reward_all_agents.Add(t, Random.Range(min_target_reward_zone_B, max_target_reward_zone_B));
             }
-            else if (t.transform.position.x >= 0f && t.transform.position.x <= 50f && t.transform.position.z >= 0f && t.transform.position.z <= 50f)
+            else if (t.transform.position.x >= 0f && t.transform.position.x < 50f && t.transform.position.z >= 0f && t.transform.position.z <= 50f)
             {
                 target_reward_all_agents.Add(t, Random.Range(min_target_reward_zone_C, max_target_reward_zone_C));
             }

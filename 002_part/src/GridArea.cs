@@ -2,7 +2,6 @@ using Unity.MLAgents;
 using UnityEngine;
 using System.Linq;
 using System.Collections.Generic;
-using Unity.MLAgents.Sensors;
 
 /// <summary>
 /// Builds a 100 by 100 cell world split into four 50 by 50 zones, with A at low x and high z, B at
