@@ -382,7 +382,7 @@ namespace Burst.Bcl
                             options.FloatPrecision = (FloatPrecision) prop.Argument.Value;
                             break;
                         case "Options":
-                            options.Configure((string[])prop.Argument.Value, null);
+                            options.Configure(((CustomAttributeArgument[])prop.Argument.Value).Select(a => (string)a.Value).ToArray(), null);
                             break;
                         case "Debug":
                             options.EnableDebugMode = (bool)prop.Argument.Value;
@@ -1183,7 +1183,7 @@ namespace Burst.Bcl
             var newJobPinvokeToCall = new MethodDefinition(m.LinkName, MethodAttributes.Static | MethodAttributes.PInvokeImpl | MethodAttributes.Public, m.MethodReference.ReturnType);
             foreach (var p in m.MethodReference.Parameters)
             {
-                newJobPinvokeToCall.Parameters.Add(p);
+                newJobPinvokeToCall.Parameters.Add(new ParameterDefinition(p.Name, p.Attributes, TypeResolver.For(m.MethodReference.DeclaringType).Resolve(p.ParameterType).CreateImportedType(m.MethodReference.DeclaringType.Resolve().Module)));
             }
             newJobPinvokeToCall.ImplAttributes |= MethodImplAttributes.PreserveSig;
             newJobPinvokeToCall.PInvokeInfo = new PInvokeInfo(PInvokeAttributes.CallConvCdecl, m.LinkName, moduleRef);
