@@ -1669,7 +1669,6 @@ namespace Burst.Bcl
                     timingsSum.CleanupModule += t.CleanupModule;
                     timingsSum.PrintBackend += t.PrintBackend; 
                     timingsSum.PrintModule += t.PrintModule;
-                    timingsSum.PrintModule += t.PrintModule;
                     timingsSum.VerifyModule += t.VerifyModule;
                     timingsSum.AsmDump += t.AsmDump;
                     timingsSum.ILDump += t.ILDump;

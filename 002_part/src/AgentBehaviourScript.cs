@@ -131,6 +131,8 @@ public class AgentBehaviourScript : Agent {
         // Capacity only; the list is then filled by Add and Insert.
         nodes_for_offender = new List<GameObject>(number_of_nodes);
         System.Random rand = new System.Random();
+        // Works on a copy, so the area's shared list keeps every node for later episodes and agents.
+        current_nodes = new List<GameObject>(current_nodes);
         
         // Moves the node sitting exactly on the agent's x and z to the front so it becomes index
         // 0. Removing inside the forward loop skips the element that slides into slot i.
@@ -203,9 +205,9 @@ public class AgentBehaviourScript : Agent {
         // Logged with the position before the move because localPosition is only updated below.
         data_captured(agentID, "MOVE", false, null, 0, 0, 0, 0, 0, transform.localPosition.x, transform.localPosition.z, node_selected(), current_episode, 0, 0, timestep, wallet_size);
         
-        // Overlap is tested at the new cell; the 0.3 half extents keep neighbouring one-unit cells
-        // out of the box.
-        Collider[] hitColliders = Physics.OverlapBox(current_pos, new Vector3(0.3f, 0.3f, 0.3f));
+        // Overlap is tested at the new cell, in world space; the 0.3 half extents keep neighbouring
+        // one-unit cells out of the box.
+        Collider[] hitColliders = Physics.OverlapBox(transform.position - transform.localPosition + current_pos, new Vector3(0.3f, 0.3f, 0.3f));
         
         transform.localPosition = current_pos;
         
@@ -288,7 +290,7 @@ public class AgentBehaviourScript : Agent {
 
                     data_captured(agentID, "OFFENCE", true, zone, (float)total_reward_measure[element.gameObject], (float)target_reward[element.gameObject], target_risk[element.gameObject], 
                         target_effort_normalized[element.gameObject], total_reward, element.gameObject.transform.localPosition.x,
-                            element.gameObject.transform.localPosition.z, node_selected(), current_episode, get_offence_distance(routine_activity_nodes_list[0].transform.position, element.gameObject.transform.localPosition), 
+                            element.gameObject.transform.localPosition.z, node_selected(), current_episode, get_offence_distance(routine_activity_nodes_list[0].transform.localPosition, element.gameObject.transform.localPosition), 
                                 get_offence_distance(element.gameObject.transform.localPosition, selected_node.transform.localPosition), timestep, wallet_size);
 
                 } else if (action == k_dont_commit_offence){
@@ -316,8 +318,8 @@ public class AgentBehaviourScript : Agent {
 
     #region Capture Data
     /// <summary>
-    /// Appends one CSV row to the shared store. The header lists 17 columns but rows hold 16 and no
-    /// Offence column, so columns shift against the titles.
+    /// Appends one CSV row to the shared store; the offence flag picks the row form and is not a
+    /// column.
     /// </summary>
     public void data_captured
         (int agentID,
@@ -345,7 +347,7 @@ public class AgentBehaviourScript : Agent {
         ){
 
         if (!column_titles) {
-            data_store.Add("AgentID,Action,Zone,Reward_Calculi,Target_Reward,Target_Risk,Target_Effort,Total_Cumulative_Reward,xAxisPos,zAxisPos,Zone_Travelled_To,Episode,Distance_to_home,Distance_to_next_node,Time,Wallet size,Wallet percentage");
+            data_store.Add("AgentID,Action,Zone,Reward_Calculi,Target_Reward,Target_Risk,Target_Effort,Total_Cumulative_Reward,xAxisPos,zAxisPos,Zone_Travelled_To,Episode,Distance_to_home,Distance_to_next_node,Time,Wallet size");
         }
         column_titles = true;
 

@@ -166,19 +166,19 @@ public class CrimeWorldSettings : MonoBehaviour
         {
 
             // A target matching no zone gets no entry.
-            if (t.transform.position.x < 50f && t.transform.position.x >= 0f && t.transform.position.z >= 50f && t.transform.position.z <= 100f)
+            if (t.transform.localPosition.x < 50f && t.transform.localPosition.x >= 0f && t.transform.localPosition.z >= 50f && t.transform.localPosition.z <= 100f)
             {
                 target_reward_all_agents.Add(t, Random.Range(min_target_reward_zone_A, max_target_reward_zone_A));
             }
-            else if (t.transform.position.x >= 50f && t.transform.position.x <= 100f && t.transform.position.z >= 50f && t.transform.position.z <= 100f)
+            else if (t.transform.localPosition.x >= 50f && t.transform.localPosition.x <= 100f && t.transform.localPosition.z >= 50f && t.transform.localPosition.z <= 100f)
             {
                 target_reward_all_agents.Add(t, Random.Range(min_target_reward_zone_B, max_target_reward_zone_B));
             }
-            else if (t.transform.position.x >= 0f && t.transform.position.x < 50f && t.transform.position.z >= 0f && t.transform.position.z <= 50f)
+            else if (t.transform.localPosition.x >= 0f && t.transform.localPosition.x < 50f && t.transform.localPosition.z >= 0f && t.transform.localPosition.z <= 50f)
             {
                 target_reward_all_agents.Add(t, Random.Range(min_target_reward_zone_C, max_target_reward_zone_C));
             }
-            else if (t.transform.position.x >= 50f && t.transform.position.x <= 100f && t.transform.position.z >= 0f && t.transform.position.z <= 50f)
+            else if (t.transform.localPosition.x >= 50f && t.transform.localPosition.x <= 100f && t.transform.localPosition.z >= 0f && t.transform.localPosition.z <= 50f)
             {
                 target_reward_all_agents.Add(t, Random.Range(min_target_reward_zone_D, max_target_reward_zone_D));
             }

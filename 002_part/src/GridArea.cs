@@ -219,7 +219,7 @@ public class GridArea : MonoBehaviour
                     x = UnityEngine.Random.Range(0, 50);
                     z = UnityEngine.Random.Range(50, 100);
                 }
-                var spawn = Instantiate(m_Objects[objectsZoneA[i]]);
+                var spawn = Instantiate(m_Objects[objectsZoneA[i]], transform);
                 if (spawn.tag == "intervention")
                 {
                     interventions.Add(spawn);
@@ -256,7 +256,7 @@ public class GridArea : MonoBehaviour
                     x = UnityEngine.Random.Range(50, 100);
                     z = UnityEngine.Random.Range(50, 100);
                 }
-                var spawn = Instantiate(m_Objects[objectsZoneB[i]]);
+                var spawn = Instantiate(m_Objects[objectsZoneB[i]], transform);
                 if (spawn.tag == "intervention")
                 {
                     interventions.Add(spawn);
@@ -292,7 +292,7 @@ public class GridArea : MonoBehaviour
                     x = UnityEngine.Random.Range(0, 50);
                     z = UnityEngine.Random.Range(0, 50);
                 }
-                var spawn = Instantiate(m_Objects[objectsZoneC[i]]);
+                var spawn = Instantiate(m_Objects[objectsZoneC[i]], transform);
                 if (spawn.tag == "intervention")
                 {
                     interventions.Add(spawn);
@@ -328,7 +328,7 @@ public class GridArea : MonoBehaviour
                     x = UnityEngine.Random.Range(50, 100);
                     z = UnityEngine.Random.Range(0, 50);
                 }
-                var spawn = Instantiate(m_Objects[objectsZoneD[i]]);
+                var spawn = Instantiate(m_Objects[objectsZoneD[i]], transform);
                 if (spawn.tag == "intervention")
                 {
                     interventions.Add(spawn);
@@ -366,7 +366,7 @@ public class GridArea : MonoBehaviour
                     x = UnityEngine.Random.Range(10, 41);
                     z = UnityEngine.Random.Range(60, 90);
                 }
-                var spawn = Instantiate(m_Objects[interventionsZoneA_Buffer[i]]);
+                var spawn = Instantiate(m_Objects[interventionsZoneA_Buffer[i]], transform);
                 if (spawn.tag == "intervention")
                 {
                     interventions.Add(spawn);
@@ -402,7 +402,7 @@ public class GridArea : MonoBehaviour
                     x = UnityEngine.Random.Range(0, 100);
                     z = UnityEngine.Random.Range(0, 100);
                 }
-                var spawn = Instantiate(m_Objects[navigationNodesList[i]]);
+                var spawn = Instantiate(m_Objects[navigationNodesList[i]], transform);
                 navigation_nodes.Add(spawn);
                 spawn.transform.localPosition = new Vector3(x, -0.25f, z);
                 spawnOccupied[(x, z)] = true;

@@ -13,7 +13,13 @@ public class Highlight_Objects_Tag : MonoBehaviour
     void Start()
     {
         object_TAG = GameObject.FindGameObjectsWithTag(object_name);
+        // In edit mode a property block tints the renderer without copying its material into the scene.
+        var block = new MaterialPropertyBlock();
+        block.SetColor("_Color", Color.red);
         for (var i = 0; i < object_TAG.Length; i++)
-            object_TAG[i].GetComponent<Renderer>().material.color = Color.red;
+            if (Application.isPlaying)
+                object_TAG[i].GetComponent<Renderer>().material.color = Color.red;
+            else
+                object_TAG[i].GetComponent<Renderer>().SetPropertyBlock(block);
     }
 }

@@ -16,6 +16,12 @@ namespace UnityEngine
             return original.Clone(null);
         }
 
+        /// <summary>A copy as a child of parent, its local position kept.</summary>
+        public static GameObject Instantiate(GameObject original, Transform parent)
+        {
+            return original.Clone(parent);
+        }
+
         public static void DestroyImmediate(GameObject obj)
         {
             obj.Destroy();
@@ -213,9 +219,20 @@ namespace UnityEngine
         public Color color;
     }
 
+    /// <summary>Per-renderer shader values that override its material's.</summary>
+    public class MaterialPropertyBlock
+    {
+        internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
+
+        public void SetColor(string name, Color value) => colors[name] = value;
+    }
+
     public class Renderer : Component
     {
         public Material material;
+        internal MaterialPropertyBlock properties;
+
+        public void SetPropertyBlock(MaterialPropertyBlock block) => properties = block;
     }
 
     /// <summary>A box at its object's position, of size scaled by localScale.</summary>

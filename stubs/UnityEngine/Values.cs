@@ -66,6 +66,9 @@ namespace UnityEngine
 
     public static class Application
     {
+        /// <summary>True: the host is the player, there is no editor.</summary>
+        public static bool isPlaying => true;
+
         /// <summary>Ends the player loop at the end of the current frame.</summary>
         public static void Quit() => Host.quit = true;
     }

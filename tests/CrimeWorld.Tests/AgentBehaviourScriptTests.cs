@@ -48,19 +48,35 @@ public class AgentBehaviourScriptTests
     }
 
     [Theory]
-    [InlineData(0, 2f, 1.75f, 1)] // offence: 2 - (0.25 + 0)
-    [InlineData(1, 2f, -1f, 0)] // no offence on a positive target
-    [InlineData(1, 0f, 1f, 0)] // no offence on a negative target
-    public void On_a_rewarding_building_with_a_target_branch_0_decides_the_offence(int action, float reward, float expected, int offences)
+    [InlineData(0, 2f, 1.75f, 1, 0f)] // offence: 2 - (0.25 + 0)
+    [InlineData(1, 2f, -1f, 0, 0f)] // no offence on a positive target
+    [InlineData(1, 0f, 1f, 0, 0f)] // no offence on a negative target
+    [InlineData(0, 2f, 1.75f, 1, 200f)] // in an area away from the origin
+    public void On_a_rewarding_building_with_a_target_branch_0_decides_the_offence(int action, float reward, float expected, int offences, float areaX)
     {
         var agent = Agent(15, 20, reward, (11, 21), (10, 19));
-        Scenes.Box("rewarding_building_zone_C", 10, 0.5f, 20);
+        var building = Scenes.Box("rewarding_building_zone_C", 10, 0.5f, 20);
+        var area = agent.area;
+        foreach (var o in area.navigation_nodes.Concat(area.targets).Concat(area.interventions).Append(agent.gameObject).Append(building))
+            o.transform.parent = area.transform;
+        area.transform.localPosition = new Vector3(areaX, 0, 0);
 
         agent.OnActionReceived(Actions(action, 1));
 
         Assert.Equal(expected, agent.GetReward());
         Assert.Equal(offences, agent.offence_committed);
         Assert.Equal(offences * expected, agent.total_reward);
+    }
+
+    [Fact]
+    public void A_new_episode_on_the_same_home_node_finds_it_among_the_area_nodes_again()
+    {
+        var agent = Agent(15, 20, 2f);
+
+        agent.EndEpisode();
+
+        Assert.Equal(2, agent.area.navigation_nodes.Count);
+        Assert.Equal(agent.area.navigation_nodes[0], agent.routine_activity_nodes_list[0]);
     }
 
     [Fact]
@@ -107,7 +123,7 @@ public class AgentBehaviourScriptTests
 
         Assert.Equal(new[]
         {
-            "AgentID,Action,Zone,Reward_Calculi,Target_Reward,Target_Risk,Target_Effort,Total_Cumulative_Reward,xAxisPos,zAxisPos,Zone_Travelled_To,Episode,Distance_to_home,Distance_to_next_node,Time,Wallet size,Wallet percentage",
+            "AgentID,Action,Zone,Reward_Calculi,Target_Reward,Target_Risk,Target_Effort,Total_Cumulative_Reward,xAxisPos,zAxisPos,Zone_Travelled_To,Episode,Distance_to_home,Distance_to_next_node,Time,Wallet size",
             "7,MOVE,,0,0,0,0,0,9,20,,1,0,0,1,5",
             "7,OFFENCE,C,1.75,2,0.25,0,1.75,10,20,,1,0.01,0.05,1,5",
         }, File.ReadAllLines(rows));

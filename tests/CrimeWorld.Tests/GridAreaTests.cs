@@ -50,6 +50,22 @@ public class GridAreaTests
     }
 
     [Fact]
+    public void In_an_area_away_from_the_origin_the_reset_places_everything_inside_the_area()
+    {
+        var settings = Scenes.World(2);
+        var area = settings.area;
+        area.transform.localPosition = new Vector3(300, 0, 200);
+        foreach (var agent in GameObject.FindGameObjectsWithTag("agent"))
+            agent.transform.parent = area.transform;
+
+        Host.Run(1);
+
+        var placed = area.navigation_nodes.Concat(area.targets).Concat(area.interventions).Concat(settings.agents).ToList();
+        Assert.All(placed, o => Assert.True(o.transform.position.x is >= 300 and < 400 && o.transform.position.z is >= 200 and < 300));
+        Assert.Equal(area.targets.Count, settings.Agents()[0].target_reward.Count);
+    }
+
+    [Fact]
     public void DestroyObjects_removes_every_object_the_reset_placed()
     {
         var area = Area(false);
