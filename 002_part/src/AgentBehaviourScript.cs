@@ -172,7 +172,7 @@ public class AgentBehaviourScript : Agent {
         Vector3 north = current_pos + new Vector3(0, 0, 1);
         Vector3 south = current_pos + new Vector3(0, 0, -1);
 
-        //Selects the nav node that the agent will traval to
+        //Selects the nav node that the agent will travel to
         selected_node = routine_activity_nodes_list[current_nav_node];
 
         // Greedy step: the neighbour closest to the target wins, ties going east, then west, then
@@ -278,24 +278,21 @@ public class AgentBehaviourScript : Agent {
     public void commit_offence(Collider[] collided_objects, int action, string zone) {
         foreach(var element in collided_objects) {           
             if (total_reward_measure.ContainsKey(element.gameObject)) {
-                // Not used.
-                string time = System.DateTime.Now.ToString("h:mm:ss");
-
                 if(action == k_commit_offence) {
                     SetReward(total_reward_measure[element.gameObject]);
                     offence_committed += 1;
 
-                    total_reward += (float)total_reward_measure[element.gameObject];
+                    total_reward += total_reward_measure[element.gameObject];
 
 
-                    data_captured(agentID, "OFFENCE", true, zone, (float)total_reward_measure[element.gameObject], (float)target_reward[element.gameObject], target_risk[element.gameObject], 
+                    data_captured(agentID, "OFFENCE", true, zone, total_reward_measure[element.gameObject], target_reward[element.gameObject], target_risk[element.gameObject], 
                         target_effort_normalized[element.gameObject], total_reward, element.gameObject.transform.localPosition.x,
                             element.gameObject.transform.localPosition.z, node_selected(), current_episode, get_offence_distance(routine_activity_nodes_list[0].transform.localPosition, element.gameObject.transform.localPosition), 
                                 get_offence_distance(element.gameObject.transform.localPosition, selected_node.transform.localPosition), timestep, wallet_size);
 
                 } else if (action == k_dont_commit_offence){
                     //modified non-offence reward, pay 1.
-                    if((float)total_reward_measure[element.gameObject] < 0) {
+                    if(total_reward_measure[element.gameObject] < 0) {
                         // Refusing a target with negative value earns +1, refusing a positive one
                         // costs -1; a value of exactly 0 gets -1.
                         SetReward(1.0f);
@@ -306,7 +303,7 @@ public class AgentBehaviourScript : Agent {
                     }
 
                     total_reward += 0f;                    
-                    data_captured(agentID, "NO OFFENCE", false, zone, (float)total_reward_measure[element.gameObject], (float)target_reward[element.gameObject], target_risk[element.gameObject],
+                    data_captured(agentID, "NO OFFENCE", false, zone, total_reward_measure[element.gameObject], target_reward[element.gameObject], target_risk[element.gameObject],
                         target_effort_normalized[element.gameObject], total_reward, element.gameObject.transform.localPosition.x,
                             element.gameObject.transform.localPosition.z, node_selected(), current_episode, get_offence_distance(routine_activity_nodes_list[0].transform.localPosition, element.gameObject.transform.localPosition), 
                                 get_offence_distance(element.gameObject.transform.localPosition, selected_node.transform.localPosition), timestep, wallet_size);
@@ -533,7 +530,7 @@ public class AgentBehaviourScript : Agent {
     /// 2 nearby gives 0.25, and 9 would exceed 1. Positions compare as exact floats.
     /// </summary>
     public void calculate_risk_factor(GridArea area) {
-        int attempted_crimes = 0;
+        int nearby_interventions = 0;
 
         foreach (GameObject current_target in area.targets) {
             target_script = current_target.GetComponent<rewarding_building_location>();
@@ -551,46 +548,46 @@ public class AgentBehaviourScript : Agent {
             // The else-if chain counts each intervention at most once.
             for(int k = 0; k < area.interventions.Count; k++) {
                 if(target_pos.x == area.interventions[k].transform.position.x && target_pos.z == area.interventions[k].transform.position.z) {
-                    attempted_crimes += 1;
+                    nearby_interventions += 1;
                 }
 
                 else if (top_left.x == area.interventions[k].transform.position.x && top_left.z == area.interventions[k].transform.position.z) {
-                    attempted_crimes += 1;
+                    nearby_interventions += 1;
                 }
 
                 else if (top_centre.x == area.interventions[k].transform.position.x && top_centre.z == area.interventions[k].transform.position.z) {
-                    attempted_crimes += 1;
+                    nearby_interventions += 1;
                 }
 
                 else if (top_right.x == area.interventions[k].transform.position.x && top_right.z == area.interventions[k].transform.position.z) {
-                    attempted_crimes += 1;
+                    nearby_interventions += 1;
                 }
 
                 else if (centre_left.x == area.interventions[k].transform.position.x && centre_left.z == area.interventions[k].transform.position.z) {
-                    attempted_crimes += 1;
+                    nearby_interventions += 1;
                 }
 
                 else if (centre_right.x == area.interventions[k].transform.position.x && centre_right.z == area.interventions[k].transform.position.z) {
-                    attempted_crimes += 1;
+                    nearby_interventions += 1;
                 }
 
                 else if (bottom_left.x == area.interventions[k].transform.position.x && bottom_left.z == area.interventions[k].transform.position.z) {
-                    attempted_crimes += 1;
+                    nearby_interventions += 1;
                 }
 
                 else if (bottom_centre.x == area.interventions[k].transform.position.x && bottom_centre.z == area.interventions[k].transform.position.z) {
-                    attempted_crimes += 1;
+                    nearby_interventions += 1;
                 }
 
                 else if (bottom_right.x == area.interventions[k].transform.position.x && bottom_right.z == area.interventions[k].transform.position.z) {
-                    attempted_crimes += 1;
+                    nearby_interventions += 1;
                 }
             }
 
-            target_script._risk = attempted_crimes;
+            target_script._risk = nearby_interventions;
 
-            target_risk.Add(current_target, attempted_crimes / 8.0f);
-            attempted_crimes = 0;
+            target_risk.Add(current_target, nearby_interventions / 8.0f);
+            nearby_interventions = 0;
         }
     }
     
@@ -606,8 +603,8 @@ public class AgentBehaviourScript : Agent {
     /// </summary>
     public void calculate_reward_measure(GridArea area) {
         foreach (GameObject o in area.targets) {
-            total_reward_measure.Add(o, (float)target_reward[o] - (target_risk[o] + target_effort_normalized[o]));
-            target_data_captured((float)target_reward[o] - (target_risk[o] + target_effort_normalized[o]), o.transform.localPosition.x, o.transform.localPosition.z, current_episode);
+            total_reward_measure.Add(o, target_reward[o] - (target_risk[o] + target_effort_normalized[o]));
+            target_data_captured(target_reward[o] - (target_risk[o] + target_effort_normalized[o]), o.transform.localPosition.x, o.transform.localPosition.z, current_episode);
         }
     }
 

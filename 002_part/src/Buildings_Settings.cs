@@ -34,8 +34,8 @@ public class Buildings_Settings : MonoBehaviour
 
     void set_up_env(string zone, int percentage_of_rewarding_buildings_zone, GameObject[] zone_buildings) {
         //Get the number of rewarded buildings and the number of non-rewarded buildings
-        float rewareded_property = percentage_of_rewarding_buildings_zone / 100f * zone_buildings.Length;
-        float non_rewarded_property = zone_buildings.Length - rewareded_property;
+        float rewarded_property = percentage_of_rewarding_buildings_zone / 100f * zone_buildings.Length;
+        float non_rewarded_property = zone_buildings.Length - rewarded_property;
         
         //Shuffle the buildings
         for (int i = 0; i < zone_buildings.Length; i++) {
@@ -47,15 +47,15 @@ public class Buildings_Settings : MonoBehaviour
         }
 
         //Assign the new colour to each property in the zone
-        for(int i = 0; i < rewareded_property; i++) {
+        for(int i = 0; i < rewarded_property; i++) {
             zone_buildings[i].GetComponent<Renderer>().material.color = Color.green;
             zone_buildings[i].gameObject.tag = string.Format("rewarding_building_zone_{0}", zone);
         }
 
         //Assign the new colour to each property in the zon
         for (int i = 0; i < non_rewarded_property; i++) {
-            zone_buildings[(int)rewareded_property + i].GetComponent<Renderer>().material.color = Color.red;
-            zone_buildings[(int)rewareded_property + i].gameObject.tag = string.Format("secured_building_zone_{0}", zone);
+            zone_buildings[(int)rewarded_property + i].GetComponent<Renderer>().material.color = Color.red;
+            zone_buildings[(int)rewarded_property + i].gameObject.tag = string.Format("secured_building_zone_{0}", zone);
         }
     }
 

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using Unity.MLAgents;
 using UnityEngine;
-using static System.Net.Mime.MediaTypeNames;
 using Random = UnityEngine.Random;
-using File = System.IO.File;
 
 /// <summary>
 /// Drives episodes for every object tagged "agent": it counts offences each frame, ends all
@@ -16,7 +14,7 @@ public class CrimeWorldSettings : MonoBehaviour
     public GameObject[] agents;
     public GridArea area;
     public int timesteps_;
-    bool checker;
+    bool all_agents_at_limit;
 
     AgentBehaviourScript agent_behaviour_script;
     public string filepath;
@@ -71,7 +69,7 @@ public class CrimeWorldSettings : MonoBehaviour
         // accumulated, so it always reflects the current per-agent values.
         crime_checker(agents);
 
-        // Once set, checker stays true until the reset below clears it, so one full pass of reset,
+        // Once set, all_agents_at_limit stays true until the reset below clears it, so one full pass of reset,
         // export and EndEpisode runs per episode.
         if (time_step_checker(agents) == true)
         {
@@ -89,7 +87,7 @@ public class CrimeWorldSettings : MonoBehaviour
                 }
                 agent_behaviour_script.EndEpisode();
             }
-            checker = false;
+            all_agents_at_limit = false;
         }
 
         // EnvironmentReset increments episode_counter, so the app quits in the frame whose reset
@@ -108,8 +106,7 @@ public class CrimeWorldSettings : MonoBehaviour
         foreach (GameObject agent in agents)
         {
             agent_behaviour_script = agent.GetComponent<AgentBehaviourScript>();
-            int wallet_ = agent_behaviour_script.wallet_size;
-            if (agent_behaviour_script.total_reward >= wallet_)
+            if (agent_behaviour_script.total_reward >= agent_behaviour_script.wallet_size)
             {
                 agent_behaviour_script.SetReward(10f);
             }
@@ -205,15 +202,15 @@ public class CrimeWorldSettings : MonoBehaviour
     /// </summary>
     public bool time_step_checker(GameObject[] agents)
     {
-        int checker_ = 0;
+        int agents_at_limit = 0;
         for (int i = 0; i < agents.Length; i++)
         {
             if (agents[i].GetComponent<AgentBehaviourScript>().timestep >= timesteps_)
             {
-                checker_++;
+                agents_at_limit++;
             }
         }
-        if (checker_ == agents.Length) { checker = true; };
-        return checker;
+        if (agents_at_limit == agents.Length) { all_agents_at_limit = true; }
+        return all_agents_at_limit;
     }
 }

@@ -83,7 +83,7 @@ public class GridArea : MonoBehaviour
         var objectListZoneC = new List<int>();
         var objectListZoneD = new List<int>();
         var navList = new List<int>();
-        var intervenationListBufferA = new List<int>();
+        var interventionListBufferA = new List<int>();
 
         objectsZoneA = add_objects_to_array("A", objectListZoneA, numberOfInterventionsZoneA, numberOfRewardBuildingsZoneA)
             .ToArray();
@@ -93,7 +93,7 @@ public class GridArea : MonoBehaviour
             .ToArray();
         objectsZoneD = add_objects_to_array("D", objectListZoneD, numberOfInterventionsZoneD, numberOfRewardBuildingsZoneD)
             .ToArray();
-        interventionsZoneA_Buffer = add_buffer_interventions_to_array("BufferA", intervenationListBufferA, numberOfInterventionsInBuffer)
+        interventionsZoneA_Buffer = add_buffer_interventions_to_array("BufferA", interventionListBufferA, numberOfInterventionsInBuffer)
             .ToArray();
         navigationNodesList = add_navigation_to_array(navList, numberOfNavigationNodes)
             .ToArray();
@@ -142,7 +142,7 @@ public class GridArea : MonoBehaviour
     public void AreaReset(GameObject[] agents)
     {
         m_ResetParams = Academy.Instance.EnvironmentParameters;
-        var gridSize = (int)m_ResetParams.GetWithDefault("gridSize", (float)gridsize);
+        var gridSize = (int)m_ResetParams.GetWithDefault("gridSize", gridsize);
         emptyCells = new Dictionary<(int, int), bool>();
 
         SetEnvironment();
@@ -450,7 +450,7 @@ public class GridArea : MonoBehaviour
     }
     public void set_up_env()
     {
-        var gridSize = (int)m_ResetParams.GetWithDefault("gridSize", (float)gridsize);
+        var gridSize = (int)m_ResetParams.GetWithDefault("gridSize", gridsize);
         // The plane is scaled by gridSize / 10 because Unity's default plane is 10 units wide; for
         // example, 100 gives a scale of 10 centred at 49.5.
         m_Plane.transform.localScale = new Vector3(gridSize / 10f, 1f, gridSize / 10f);
