@@ -167,8 +167,7 @@ namespace Burst.Bcl
                 // Dump the list of Resolved compiled methods
                 try
                 {
-                    var isDebug = false;
-                    isDebug = isDebug || Environment.GetEnvironmentVariable("UNITY_BURST_DEBUG") != null;
+                    var isDebug = Environment.GetEnvironmentVariable("UNITY_BURST_DEBUG") != null;
                     if (isDebug)
                     {
                         var logFolder = Path.Combine(Environment.CurrentDirectory, "Logs");
@@ -567,7 +566,7 @@ namespace Burst.Bcl
                             var isX86HardwareIntrinsics = Options.Targets.Any(target => target.IsX86()) ||
                                                           Options.Targets.Any(target => target.IsX64());
                             // Filter out all X86 intrinsics if the current target doesn't support them
-                            if (!(isX86HardwareIntrinsics || isX86HardwareIntrinsics) && resolvedType.Namespace ==
+                            if (!isX86HardwareIntrinsics && resolvedType.Namespace ==
                                 "Unity.Burst.Intrinsics" && resolvedType.FullName.Contains("X86"))
                             {
                                 isBurstType = false;
@@ -648,10 +647,6 @@ namespace Burst.Bcl
                                 catch (CompilerExceptionAssemblyResolution e)
                                 {
                                     Console.WriteLine(string.Format("Warning: {0}. in {1} ", string.Format(DiagnosticFacts.GetMessageFormat(e.DiagnosticId), e.MessageArgs), typeRef));
-                                }
-                                catch(Exception)
-                                {
-                                    throw;
                                 }
                             }
                         }
@@ -808,9 +803,9 @@ namespace Burst.Bcl
         {
             var methodRef = new MethodReference(method.Name, method.ReturnType, declaringType);
 
-            foreach (var genericParameters in method.GenericParameters)
+            foreach (var genericParameter in method.GenericParameters)
             {
-                methodRef.GenericParameters.Add(new GenericParameter(genericParameters.Name, methodRef));
+                methodRef.GenericParameters.Add(new GenericParameter(genericParameter.Name, methodRef));
             }
 
             foreach (var @param in method.Parameters)
@@ -975,9 +970,7 @@ namespace Burst.Bcl
             
             // The thread count passed here includes both the library threads and every compiler
             // thread they own.
-            var result = new BclResult(threadCount + libraryThreads.Sum(x => x.NumCompilerThreads))
-            {
-            };
+            var result = new BclResult(threadCount + libraryThreads.Sum(x => x.NumCompilerThreads));
             try
             {
                 // Results come back in completion order, not request order; the pending set tracks
@@ -1048,7 +1041,7 @@ namespace Burst.Bcl
             var diagnostics = new DiagnosticBag();
             
             var targetMachine = _backend.CreateTargetMachine(Options.Platform, Options.Target, Options.IsForJit, Options.ObjectFormat, Options.FloatPrecision, Options.NativeOptimizationLevel, Options.FloatMode);
-            var backend = new ILCompiler(_aotCompiler.Backend, targetMachine, diagnostics);
+            var ilCompiler = new ILCompiler(_aotCompiler.Backend, targetMachine, diagnostics);
 
             // Create a backend context
             var context = _backend.CreateContext();
@@ -1079,7 +1072,7 @@ namespace Burst.Bcl
                             if (!MarshallingForDotsRuntime.GenerateMarshalJobType(jobType.Module, jobType, out var jobMarshalType))
                                 continue;
 
-                            var underlyingJobType = backend.CompileType(jobType, TypeUsage.Value);
+                            var underlyingJobType = ilCompiler.CompileType(jobType, TypeUsage.Value);
                             MarshallingForDotsRuntime.PatchGetUnmanagedJobSize(jobType, (int)underlyingJobType.Size);
                             MarshallingForDotsRuntime.PatchMarshalJob(jobsUtility, jobType, jobMarshalType);
 
@@ -1158,7 +1151,7 @@ namespace Burst.Bcl
                 m.Parameters.Count == 5 &&
                 m.Parameters[1].ParameterType.MetadataType == MetadataType.IntPtr &&
                 m.Parameters[2].ParameterType.MetadataType == MetadataType.IntPtr &&
-                m.Parameters[3].ParameterType.Name == $"JobRanges&" &&
+                m.Parameters[3].ParameterType.Name == "JobRanges&" &&
                 m.Name == "Execute"));
             if (executeMethod == null)
             {
@@ -1208,7 +1201,7 @@ namespace Burst.Bcl
             var methodPointerConstructorInOriginalJobUtil = userAssembly.ImportReference(nestedPinvokeMethodPointerInUtilRef.Resolve().Methods[0]);
             
             var getExecuteMethodDef =
-                userJobStructDef.Methods.First(mdef => mdef.FullName.Contains($"GetExecuteMethod_Gen"));
+                userJobStructDef.Methods.First(mdef => mdef.FullName.Contains("GetExecuteMethod_Gen"));
 
             var codeSeq = new List<Instruction>();
             codeSeq.Add(Instruction.Create(OpCodes.Ldnull));
@@ -1326,8 +1319,7 @@ namespace Burst.Bcl
         {
             var methodReference = BclApp.FullyResolve(methodRef);
             var encodedMethodReference = methodReference.EncodeMethodToString();
-            var encodedHash = Hash128.Compute(encodedMethodReference).ToString();
-            return encodedHash;
+            return Hash128.Compute(encodedMethodReference).ToString();
         }
         
         private static string SafePathCombine(string path, string path2)
@@ -1422,8 +1414,7 @@ namespace Burst.Bcl
 
         public string DetermineLLVMBackend()
         {
-            var backend = _aotCompiler.DetermineLLVMBackend(Options);
-            return backend;
+            return _aotCompiler.DetermineLLVMBackend(Options);
         }
 
         /// <summary>
@@ -1779,17 +1770,17 @@ namespace Burst.Bcl
                         request.Options.UpdateObjectFormatFromPlatform();
 
                         // I got so close to not having to instantiate this thing per thread, but LLVM isn't thread-safe
-                        var backend = new NativeCompiler(methodRefs.ToArray(), request.Options, _aotCompiler.Backend);
+                        var nativeCompiler = new NativeCompiler(methodRefs.ToArray(), request.Options, _aotCompiler.Backend);
 
                         if ((request.Options.DumpFlags & NativeCompilerDumpFlags.IL) != 0)
                         {
-                            backend.DumpIL();
+                            nativeCompiler.DumpIL();
                         }
 
                         Burst.Backend.Module module;
                         if (request.CheckCache && request.Options.CacheDirectory != null)
                         {
-                            var hash = backend.ComputeHash();
+                            var hash = nativeCompiler.ComputeHash();
                             result.CacheEntries.AddRange(GetCacheEntries(request.Options, hash));
                             result.ModuleHash = hash.ToString();
                             // On a cache hit, exports are still recorded from the requested
@@ -1810,11 +1801,11 @@ namespace Burst.Bcl
                         }
 
                         // Compile IL to object or bitcode (later linked with compiler)
-                        module = backend.Compile();
+                        module = nativeCompiler.Compile();
 
-                        result.Exports.AddRange(backend.ExportedFunctions);
+                        result.Exports.AddRange(nativeCompiler.ExportedFunctions);
 
-                        var aotModule = new AotModule(backend.Backend, backend.TargetMachine, module, request.Options);
+                        var aotModule = new AotModule(nativeCompiler.Backend, nativeCompiler.TargetMachine, module, request.Options);
                         aotModule.Methods.AddRange(methodRefs);
                         aotModule.Id = request.Id.ToString();
                         aotModule.Group = request.ModuleGroup;
@@ -1831,15 +1822,15 @@ namespace Burst.Bcl
                             // Exports were resolved through this thread's private loader. They are
                             // re-resolved through the root loader so callers on other threads get
                             // references from the main loader's assemblies.
-                            foreach (var zz in result.Exports)
+                            foreach (var export in result.Exports)
                             {
-                                var resMethod = BclApp.FullyResolve(zz.Method);
+                                var resMethod = BclApp.FullyResolve(export.Method);
                                 var methodRef = resMethod.EncodeMethodToString().DecodeMethodFromString();
-                                zz.Method = _rootAssemblyLoader.Resolve(methodRef);
+                                export.Method = _rootAssemblyLoader.Resolve(methodRef);
                             }
                         }
                         
-                        result.Timings = backend.Timings;
+                        result.Timings = nativeCompiler.Timings;
                     }
                 }
                 catch (Exception ex)

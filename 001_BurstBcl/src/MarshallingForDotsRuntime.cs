@@ -78,7 +78,7 @@ namespace Burst.Bcl
             }
 
             // If we've already generated a marshal type, retrieve it from the cache
-            var foundCacheType = false;
+            var anyFieldMarshalled = false;
             var marshalTypeName = $"{typeRef.SanitizeTypeName()}{MarshallingTypeSuffix}";
             // The cache is keyed by sanitized name rather than reference, so different generic
             // instantiations must sanitize to distinct names or they would share one marshal type.
@@ -120,12 +120,12 @@ namespace Burst.Bcl
                     marshalledTypeDefinition.Fields.Add(nestedMarshalFieldDefinition);
 
                     // Mark as found so we don't add typedefs that are functionally identical to the jobs
-                    foundCacheType |= (fieldTypeRef != marshalFieldTypeRef);
+                    anyFieldMarshalled |= (fieldTypeRef != marshalFieldTypeRef);
                 }
             }
             
             // Make sure we only add this TypeDef if we found a marshal type
-            if (foundCacheType)
+            if (anyFieldMarshalled)
             {
                 // Check one more time to make sure we haven't generated this typedef while we were exploring this typedef
                 if (!_marshalTypeCache.TryGetValue(marshalledTypeDefinition.Name, out marshalType))
@@ -196,7 +196,7 @@ namespace Burst.Bcl
                         marshalToIL.Append(il);
                     marshalToIL.Emit(OpCodes.Ldarg_1);
                     foreach (var il in jobIL)
-                        marshalToIL.Append(il);;
+                        marshalToIL.Append(il);
                     marshalToIL.Emit(OpCodes.Ldfld, module.ImportReference(jobDataTypeProcessor.Resolve(fieldPair.JobDataField)));
                     marshalToIL.Emit(OpCodes.Stfld, module.ImportReference(marshalJobDataTypeProcessor.Resolve(fieldPair.MarshalJobDataField)));
 
@@ -316,12 +316,12 @@ namespace Burst.Bcl
 
             if (marshalFromDelegate != null)
             {
-                var instructionList2 = new List<Instruction>();
-                instructionList2.Add(Instruction.Create(OpCodes.Ldnull));
-                instructionList2.Add(Instruction.Create(OpCodes.Ldftn, moduleRef.ImportReference(marshalFromMethodDef)));
-                instructionList2.Add(Instruction.Create(OpCodes.Newobj, managedJobMarshalDelegateConstructorReference));
-                instructionList2.Add(Instruction.Create(OpCodes.Ret));
-                IterativelyAddOrExpandIfElse(marshalFromDelegate, marshalJobTypeRef, instructionList2);
+                var marshalFromInstructionList = new List<Instruction>();
+                marshalFromInstructionList.Add(Instruction.Create(OpCodes.Ldnull));
+                marshalFromInstructionList.Add(Instruction.Create(OpCodes.Ldftn, moduleRef.ImportReference(marshalFromMethodDef)));
+                marshalFromInstructionList.Add(Instruction.Create(OpCodes.Newobj, managedJobMarshalDelegateConstructorReference));
+                marshalFromInstructionList.Add(Instruction.Create(OpCodes.Ret));
+                IterativelyAddOrExpandIfElse(marshalFromDelegate, marshalJobTypeRef, marshalFromInstructionList);
             }
         }
         
@@ -343,7 +343,7 @@ namespace Burst.Bcl
             var marshalJobTypeDefinition = marshalJobTypeRef.Resolve();
 
             // Locate and modify the GetUnmanagedJobSize_Gen method
-            var jobUnmanagedSizeMethod = marshalJobTypeDefinition.Methods.First(mdef => mdef.FullName.Contains("GetUnmanagedJobSize_Gen"));;
+            var jobUnmanagedSizeMethod = marshalJobTypeDefinition.Methods.First(mdef => mdef.FullName.Contains("GetUnmanagedJobSize_Gen"));
 
             // This does one of two things.  If the method hasn't been specialized yet, its body gets replaced by one that
             // returns the size.  Otherwise an added if condition compares GetType to a token of the jobType, so that one
@@ -368,11 +368,6 @@ namespace Burst.Bcl
             if (methodToModify.Body.Instructions[0].OpCode == OpCodes.Ldarg_0)
             {
                 var getTypeFromHandleMethodReference = module.ImportReference(_systemTypeDef.Methods.First(m=> m.Parameters.Count == 1 && m.Name == "GetTypeFromHandle"));
-                // Takes the instruction just before the final return, which is the fallback body's
-                // last value load (e.g. the default "ldnull" or size constant); it is unused here
-                // but marks where earlier conditions end.
-                var indexToInject = methodToModify.Body.Instructions[methodToModify.Body.Instructions.Count - 2];
-
                 if (methodToModify.Body.Instructions.Count < 5)
                 {
                     throw new AssertionException("GetUnmanagedJobSize does not contain the correct number of instructions for inserting a new condition");
@@ -385,7 +380,6 @@ namespace Burst.Bcl
                     throw new AssertionException("Incorrect number of local variables set in GetUnmanagedJobSize.");
                 }
 
-                var systemTypeVariableDefinition = methodToModify.Body.Variables[0];
                 if (jumpNotEqualInstruction.OpCode != OpCodes.Ldloc_0)
                 {
                     throw new AssertionException("Incorrect condition structure in GetUnmanagedJobSize for injecting new condition");
@@ -434,7 +428,7 @@ namespace Burst.Bcl
                 
                 if (methodToModify.Body.Instructions.Count < 2)
                 {
-                    throw new AssertionException($"The default case for GetUnmanagedJobSize does not contain the correct number of instructions");
+                    throw new AssertionException("The default case for GetUnmanagedJobSize does not contain the correct number of instructions");
                 }
 
                 // Get Jump if not equal target instruction from List
