@@ -11,7 +11,7 @@ namespace BurstBcl.Tests;
 public sealed class JobRun : IDisposable
 {
     public static readonly string ExampleDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-        "../../../../../001_BurstBcl/example-jobs/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48"));
+        "../../../../../examples/ExampleJobs/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48"));
 
     public JobRun()
     {
