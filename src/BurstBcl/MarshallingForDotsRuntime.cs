@@ -401,7 +401,7 @@ namespace Burst.Bcl
             // Need to replace the leading nop instruction with ldarg.0
             else if (methodToModify.Body.Instructions[0].OpCode == OpCodes.Nop)
             { 
-                // Step 1, Provide Load Arg for MethodDefinition so we can generate the typeof instruction we use to compare to the runtime value
+                // Provide Load Arg for MethodDefinition so we can generate the typeof instruction we use to compare to the runtime value
                 var systemObjectTypeDef = module.TypeSystem.Object.Resolve();
                 var methodToModifyDeclaringType = methodToModify.DeclaringType;
 
